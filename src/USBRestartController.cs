@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Torrimex.RemotingCommon;
 using Torrimex.Cip;
 using Torrimex.LoggingUtils;
+using TraceFilter = Torrimex.LoggingUtils.TraceFilter;
 using Torrimex.Cip.RemotingInterfaces;
 
 namespace Torrimex.USBRestart

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Reflection;
 using Torrimex.Cip;
 using Torrimex.LoggingUtils;
+using TraceFilter = Torrimex.LoggingUtils.TraceFilter;
 
 namespace Torrimex.USBRestart
 {
