@@ -53,10 +53,12 @@ namespace Torrimex.USBRestart
             if (_Running)
             {
                 _Running = false;
-                // Interrupt wakes the thread if it is blocked in Thread.Sleep. Abort covers the
-                // case where it is running devcon or a port call instead.
-                _RestarterThread.Interrupt();
+                // Abort wakes the thread if it is blocked in Thread.Sleep and also covers the case
+                // where it is running devcon or a port call. An Interrupt before it could land the
+                // abort inside the interrupt handler, before the ports are powered on again. Join
+                // waits until the thread has restored power.
                 _RestarterThread.Abort();
+                _RestarterThread.Join();
             }
         }
 
