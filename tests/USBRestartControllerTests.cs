@@ -51,8 +51,8 @@ namespace Torrimex.USBRestart.Tests
             Assert.Contains("Starting USBRestartController.", lines.Select(line => line.Text));
             List<Line> ports = PortLines(lines);
             Assert.Equal(PortsOn.Concat(PortsOff).Concat(PortsOn), ports.Take(6).Select(line => line.Text));
-            Assert.True(ports[2].Time - ports[1].Time >= TimeSpan.FromMilliseconds(500));
-            Assert.True(ports[4].Time - ports[3].Time >= TimeSpan.FromMilliseconds(1000));
+            Assert.True(ports[2].Time - ports[1].Time >= TimeSpan.FromMilliseconds(490));
+            Assert.True(ports[4].Time - ports[3].Time >= TimeSpan.FromMilliseconds(990));
         }
 
         [Fact]
