@@ -12,8 +12,8 @@ namespace Torrimex.USBRestart
 {
     /// <summary>
     /// Checks for an attached USB storage drive at a fixed interval and power-cycles both USB ports
-    /// when none is found. A thread object can be started only once, so after Stop a further Start
-    /// throws.
+    /// when none is found. A thread object can be started only once, so Stop makes a new one for
+    /// a further Start.
     /// </summary>
     internal class USBRestarter
     {
@@ -59,6 +59,9 @@ namespace Torrimex.USBRestart
                 // waits until the thread has restored power.
                 _RestarterThread.Abort();
                 _RestarterThread.Join();
+                _RestarterThread = new Thread(new ThreadStart(USBRestarterThread));
+                _RestarterThread.Name = "USBRestarterThread";
+                _RestarterThread.IsBackground = true;
             }
         }
 
@@ -183,6 +186,7 @@ namespace Torrimex.USBRestart
             // pipe.
             string result = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
+            proc.Dispose();
             if (String.IsNullOrEmpty(result))
                 return false;
             // Empty output or devcon's "no match" text both count as no drive. Any other output

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Torrimex.Cip;
-using Torrimex.RemotingCommon;
 using Xunit;
 
 namespace Torrimex.USBRestart.Tests
@@ -68,7 +67,7 @@ namespace Torrimex.USBRestart.Tests
         }
 
         [Fact]
-        public void StopPowersPortsOnOnceAndStartAfterStopThrows()
+        public void StopPowersPortsOnOnceAndStartAfterStopRunsAgain()
         {
             USBRestartController controller = new USBRestartController(new CipController());
             controller.Start();
@@ -82,7 +81,11 @@ namespace Torrimex.USBRestart.Tests
             controller.Stop();
             controller.Dispose();
             Assert.Equal(6, PortLines(_Listener.Lines()).Count);
-            Assert.Throws<SerializableException>(() => controller.Start());
+
+            controller.Start();
+            Assert.True(controller.IsRunning);
+            _Listener.WaitFor(seen => PortLines(seen).Count >= 8);
+            controller.Dispose();
             Assert.False(controller.IsRunning);
         }
 
